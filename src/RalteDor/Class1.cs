@@ -1,0 +1,6 @@
+namespace RalteDor
+{
+    public class Class1
+    {
+    }
+}
