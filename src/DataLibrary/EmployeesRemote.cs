@@ -3,7 +3,7 @@ using CMN;
 using Utils;
 
 
-using FTPData;
+using static FTPData;
 
 
 //

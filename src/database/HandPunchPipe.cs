@@ -8,7 +8,7 @@ using Utils;
 public class HandPunchPipe : FTPPipe
 {
 	public HandPunchPipe(int location, OfficeInfo.IDs remote, string remoteMachine)
-		: base(OfficeInfo.IDs.david, "DEVELOP", remote, remoteMachine, "hand__" + location.ToString() + "__punch",
+		: base(OfficeInfo.IDs.TELBELIA, "DEVELOP", remote, remoteMachine, "hand__" + location.ToString() + "__punch",
 				"Data Exchange between Main Office and remote HandPunch System in " + remote)
 	{
 		loc_ = location;

@@ -7,7 +7,7 @@ using Billing;
 public class TransferEligibility : FTPPipe
 {
 	public TransferEligibility(OfficeInfo.IDs to, string db)
-		: base(OfficeInfo.IDs.david, to, "_eligibility_file_for_" + to.ToString(),
+		: base(OfficeInfo.IDs.TELBELIA, to, "_eligibility_file_for_" + to.ToString(),
 				"Update Eligibility Files on " + to.ToString())
 	{
 		db_ = db;

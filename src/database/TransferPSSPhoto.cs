@@ -6,7 +6,7 @@ using CMN;
 public class TransferPSSPhoto : FTPPipe
 {
     public TransferPSSPhoto()
-        : base(OfficeInfo.IDs.david, OfficeInfo.IDs.telbelia, "_pss_employees_pictures_ ",
+        : base(OfficeInfo.IDs.TELBELIA, OfficeInfo.IDs.PSS, "_pss_employees_pictures_ ",
                 "Update Employees Pictures in PCS")
     {
     }

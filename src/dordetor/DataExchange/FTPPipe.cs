@@ -71,7 +71,10 @@ public class FTPPipe
         }
         protected string [] sqlBefore_ = null;
         protected string [] sqlAfter_ = null;
-        public TransferQuery(string type, string name, string select, string [] sqlBefore, string update, string [] sqlAfter) : base(null)
+        public TransferQuery(string type, string name, string select, string sqlBefore, string update, string sqlAfter) : this(type, name, select, new string[] {sqlBefore}, update, new string[] {sqlAfter})
+        {
+        }
+        public TransferQuery(string type, string name, string select, string [] sqlBefore, string update, string [] sqlAfter) : base(type)
         {
             sqlBefore_ = sqlBefore;
             sqlAfter_ = sqlAfter;
