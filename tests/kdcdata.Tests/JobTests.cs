@@ -1,3 +1,5 @@
+using System;
+using System.Data;
 using System.IO;
 using Xunit;
 
@@ -28,6 +30,99 @@ namespace kdcdata.Tests
             Assert.Equal("A1,AABB;B2,0102", Office.Scalar("select group_concat(code,',',hex(template) order by code separator ';') from handpunch.personal__employees"));
             Assert.Equal(0L, Office.Scalar("select count(*) from handpunch.new_users"));
             Assert.Equal(0L, Office.Scalar("select count(*) from handpunch.signs"));
+        }
+    
+        [Fact]
+        public void PhotosOfPssEmployeesGoFromTheMainOfficeToPss()
+        {
+            Office.Sql("delete from personal.employees; delete from personal.dep_enroll; delete from personal.dep_application;"
+                + "insert into personal.employees(id,ssn) values(1,'111-11-1111'),(2,'222-22-2222'),(3,'333-33-3333');"
+                + "insert into personal.dep_enroll(date,employee,department) values('2026-01-01',1,3),('2026-01-01',3,1);"
+                + "insert into personal.dep_application(employee,department) values(2,3);");
+            string photos = Path.Combine(Office.Folder("DEVELOP"), "c:\\kdcenter\\Employees\\photo");
+            Directory.CreateDirectory(photos);
+            foreach (string ssn in new string[] { "111-11-1111", "222-22-2222", "333-33-3333" })
+                File.WriteAllBytes(photos + "\\emppic\\" + ssn, Office.Item("emppic", ssn, new byte[] { 1, 2 }));
+            string docs = Path.Combine(Office.Folder("PSS_SERVER"), "c:\\kdcdata\\docs");
+            Directory.CreateDirectory(docs);
+            Directory.CreateDirectory(docs + "\\emppic");
+
+            Office.Run("PSS", "PSS_SERVER");
+            Office.Run("TELBELIA", "DEVELOP");
+            Office.Run("PSS", "PSS_SERVER");
+            Assert.Equal(File.ReadAllBytes(photos + "\\emppic\\111-11-1111"), File.ReadAllBytes(docs + "\\emppic\\111-11-1111"));
+            Assert.True(File.Exists(docs + "\\emppic\\222-22-2222"));
+            Assert.False(File.Exists(docs + "\\emppic\\333-33-3333"));
+        }
+
+        [Fact]
+        public void PssMessagesAreAppliedAtTheMainOffice()
+        {
+            Office.Sql("delete from personal.employees; delete from personal.dep_enroll; delete from personal.dep_application;"
+                + "delete from personal.trainings; delete from pss.client_notes;"
+                + "insert into personal.employees(id,ssn) values(1,'111-11-1111'),(2,'222-22-2222'),(3,'333-33-3333');"
+                + "insert into personal.dep_application(employee,department) values(1,3),(2,3),(3,3);");
+            DTime date = new DTime(new DateTime(2026, 12, 24, 9, 30, 0));
+            IDbConnection pss = Office.Connect("pss_server", "pss");
+            string err = "";
+            foreach (FTPData.OutboxMessage message in new FTPData.OutboxMessage[] {
+                new FTPData.OutboxMessage("pss_create_initial", "date", date, "employee", 1),
+                new FTPData.OutboxMessage("pss_set_training_date", "date", date, "employee", 2),
+                new FTPData.OutboxMessage("pss_enroll", "from", date, "employee", 3, "current", new DTime(date.Value.AddDays(1))),
+                new FTPData.OutboxMessage("pss_local_clientnote", "client", 5, "date", date, "uid", 7, "text", "it's, a note") })
+                Assert.True(FTPData.CreateOutboxMessage(pss, null, "TELBELIA", message, ref err), err);
+
+            Office.Run("PSS", "PSS_SERVER");
+            Assert.Equal(0L, Office.Scalar("select count(*) from pss.outbox where sent is null"));
+            Office.Run("TELBELIA", "DEVELOP");
+            Assert.Equal(Office.Scalar("select id from personal.trainings where employee=1 and initial=1 and date='2026-12-24 09:30'"),
+                Office.Scalar("select training from personal.dep_application where employee=1"));
+            Assert.Equal(date.Value, Office.Scalar("select training_date from personal.dep_application where employee=2"));
+            Assert.Equal(0L, Office.Scalar("select count(*) from personal.dep_application where employee=3"));
+            Assert.Equal(date.Value, Office.Scalar("select app_changed from personal.employees where id=3"));
+            Assert.Equal(date.Value.AddDays(1), Office.Scalar("select date from personal.dep_enroll where employee=3 and department=3"));
+            Assert.Equal("it's, a note", Office.Scalar("select text from pss.client_notes where client=5 and uid=7"));
+            Assert.False(File.Exists(Path.Combine(Office.Top, ".run", "ftp", "messagebox.TELBELIA")));
+        }
+
+        [Fact]
+        public void AnSsnChangeGoesFromTheMainOfficeToPss()
+        {
+            Office.Sql("delete from pss.employees; delete from pss.personal__employees;"
+                + "insert into pss.employees(id,ssn) values(1,'111-11-1111'); insert into pss.personal__employees(id,ssn) values(1,'111-11-1111');");
+            string err = "";
+            Assert.True(FTPData.CreateOutboxMessage(Office.Connect("telbelia_server", "telbelia"), null, "PSS",
+                new FTPData.OutboxMessage("employee_change_ssn", "oldssn", "111-11-1111", "newssn", "999-99-9999"), ref err), err);
+
+            Office.Run("TELBELIA", "DEVELOP");
+            Office.Run("PSS", "PSS_SERVER");
+            Assert.Equal("999-99-9999", Office.Scalar("select ssn from pss.employees where id=1"));
+            Assert.Equal("999-99-9999", Office.Scalar("select ssn from pss.personal__employees where id=1"));
+        }
+
+        [Fact]
+        public void InfoCountsTheWaitingMessagesOfEachPipe()
+        {
+            Office.Run("FOOD", "FOOD_SERVER");
+            string output;
+            Assert.Equal(0, Office.Run(out output, "TELBELIA", "DEVELOP", "info"));
+            Assert.Contains("Data Exchange between Main Office and remote HandPunch System in FOOD | TELBELIA: 1 |", output);
+            Assert.Contains("Update Employees Pictures in PCS | TELBELIA: 0 |", output);
+        }
+
+        [Fact]
+        public void AnUnknownMessageStaysAndAnUnknownOfficeIsRefused()
+        {
+            string err = "";
+            Assert.True(FTPData.CreateOutboxMessage(Office.Connect("pss_server", "pss"), null, "TELBELIA",
+                new FTPData.OutboxMessage("pss_unknown", "employee", 1), ref err), err);
+            Office.Run("PSS", "PSS_SERVER");
+            Office.Run("TELBELIA", "DEVELOP");
+            Assert.NotEmpty(File.ReadAllText(Path.Combine(Office.Top, ".run", "ftp", "messagebox.TELBELIA")).Trim());
+
+            string output;
+            Assert.NotEqual(0, Office.Run(out output, "NOPE", "DEVELOP"));
+            Assert.Contains("unknown office NOPE", output);
         }
     }
 }

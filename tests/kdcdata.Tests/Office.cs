@@ -51,6 +51,17 @@ namespace kdcdata.Tests
             return folder;
         }
 
+        // an item file (README): "FileNetworkItem", section, uid, content
+        public static byte[] Item(string section, string uid, byte[] content)
+        {
+            return CMN.Utils.PackTypeObjectList(new object[] { "FileNetworkItem", section, uid, content });
+        }
+
+        public static IDbConnection Connect(string server, string database)
+        {
+            return new sql.MySqlDatabase(server, database, "root", "<db-password>").Open;
+        }
+
         public static void Sql(string query)
         {
             CMN.DB.QueryCommand(query, Db).ExecuteNonQuery();
