@@ -86,11 +86,13 @@ namespace kdcdata.Tests
             FTPPipe.List.Clear();
         }
 
-        // this test process as the office on its machine (the tests run in a UTS namespace of their own)
+        // this test process as the office on its machine, in the machine's folder
+        // (the tests run in a UTS namespace of their own)
         public static void Be(string office, string machine)
         {
             Assert.Equal(File.ReadAllText(Path.Combine(Top, "stubs", "hosts")), File.ReadAllText("/etc/hosts"));
             File.WriteAllText("/proc/sys/kernel/hostname", machine);
+            Directory.SetCurrentDirectory(Folder(machine));
             FTPData.UserName = office;
         }
 
