@@ -149,7 +149,10 @@ namespace kdcdata.Tests
             database["gzip"] = "yes";
             database["data"] = Encoding.UTF8.GetBytes("create database kdc_msg;");
             Assert.True(FTPData.PutMessage("PSS", "kdc_db", database, ref err), err);
-            Assert.Equal(4, Directory.GetFiles(Ftp("msg"), "*.PSS").Length);
+            database["type"] = "kdc_unknown";
+            database["data"] = new byte[] { 1 };
+            Assert.True(FTPData.PutMessage("PSS", "kdc_unknown", database, ref err), err);
+            Assert.Equal(5, Directory.GetFiles(Ftp("msg"), "*.PSS").Length);
 
             Office.Be("TELBELIA", "PSS_SERVER");
             Directory.CreateDirectory("c:\\kdcdata\\docs");
@@ -158,7 +161,7 @@ namespace kdcdata.Tests
             Assert.True(File.Exists("c:\\kdcdata\\docs\\eligibility\\MC0000000001_20261101"));
             Assert.Equal("A", File.ReadAllText(Path.Combine("dest\\", "a.txt")));
             Assert.Equal(1L, Office.Scalar("select count(*) from information_schema.schemata where schema_name='kdc_msg'"));
-            Assert.Empty(Directory.GetFiles(Ftp("msg"), "*.PSS"));
+            Assert.Contains("_kdc_unknown_", Directory.GetFiles(Ftp("msg"), "*.PSS").Single());
         }
 
         [Fact]
