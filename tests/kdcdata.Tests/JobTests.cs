@@ -26,6 +26,7 @@ namespace kdcdata.Tests
             Office.Run("TELBELIA", "DEVELOP");
             Assert.Equal("AABB", Office.Scalar("select hex(template) from personal.handpunch where ssn='111-11-1111' and location=2"));
             Assert.Equal(2L, Office.Scalar("select count(*) from personal.handpunch_signs where location=2"));
+            Assert.Equal(0L, Office.Scalar("select count(*) from handpunch.personal__employees"));
             Office.Run("FOOD", "FOOD_SERVER");
             Assert.Equal("A1,AABB;B2,0102", Office.Scalar("select group_concat(code,',',hex(template) order by code separator ';') from handpunch.personal__employees"));
             Assert.Equal(0L, Office.Scalar("select count(*) from handpunch.new_users"));
