@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -37,16 +38,17 @@ namespace kdcdata.Tests
         public void PhotosOfPssEmployeesGoFromTheMainOfficeToPss()
         {
             Office.Sql("delete from personal.employees; delete from personal.dep_enroll; delete from personal.dep_application;"
-                + "insert into personal.employees(id,ssn) values(1,'111-11-1111'),(2,'222-22-2222'),(3,'333-33-3333');"
+                + "insert into personal.employees(id,ssn) values(1,'111-11-1111'),(2,'222-22-2222'),(3,'333-33-3333'),(4,'444-44-4444');"
                 + "insert into personal.dep_enroll(date,employee,department) values('2026-01-01',1,3),('2026-01-01',3,1);"
-                + "insert into personal.dep_application(employee,department) values(2,3);");
+                + "insert into personal.dep_application(employee,department) values(2,3),(4,3);");
             string photos = Path.Combine(Office.Folder("DEVELOP"), "c:\\kdcenter\\Employees\\photo");
             Directory.CreateDirectory(photos);
             foreach (string ssn in new string[] { "111-11-1111", "222-22-2222", "333-33-3333" })
                 File.WriteAllBytes(photos + "\\emppic\\" + ssn, Office.Item("emppic", ssn, new byte[] { 1, 2 }));
+            // the README's layout: the photo folder is the machine folder, where the photos land
             string docs = Path.Combine(Office.Folder("PSS_SERVER"), "c:\\kdcdata\\docs");
             Directory.CreateDirectory(docs);
-            Directory.CreateDirectory(docs + "\\emppic");
+            Process.Start(new ProcessStartInfo("ln", "-s . \"" + docs + "\\emppic\"") { UseShellExecute = false }).WaitForExit();
 
             Office.Run("PSS", "PSS_SERVER");
             Office.Run("TELBELIA", "DEVELOP");
@@ -54,6 +56,13 @@ namespace kdcdata.Tests
             Assert.Equal(File.ReadAllBytes(photos + "\\emppic\\111-11-1111"), File.ReadAllBytes(docs + "\\emppic\\111-11-1111"));
             Assert.True(File.Exists(docs + "\\emppic\\222-22-2222"));
             Assert.False(File.Exists(docs + "\\emppic\\333-33-3333"));
+
+            // a photo added after the first round arrives in the next one
+            File.WriteAllBytes(photos + "\\emppic\\444-44-4444", Office.Item("emppic", "444-44-4444", new byte[] { 3 }));
+            Office.Run("PSS", "PSS_SERVER");
+            Office.Run("TELBELIA", "DEVELOP");
+            Office.Run("PSS", "PSS_SERVER");
+            Assert.True(File.Exists(docs + "\\emppic\\444-44-4444"));
         }
 
         [Fact]
@@ -109,6 +118,13 @@ namespace kdcdata.Tests
             Assert.Equal(0, Office.Run(out output, "TELBELIA", "DEVELOP", "info"));
             Assert.Contains("Data Exchange between Main Office and remote HandPunch System in FOOD | TELBELIA: 1 |", output);
             Assert.Contains("Update Employees Pictures in PCS | TELBELIA: 0 |", output);
+        }
+
+        [Fact]
+        public void TheOfficesOnOtherServersRunToTheirEnd()
+        {
+            Office.Run("Logistik", "lanvonix_server");
+            Office.Run("Gstation", "gstation");
         }
 
         [Fact]
