@@ -220,16 +220,24 @@ public partial class FTPData
                 if (ok) us.Id = id;
             }
 
-            if (ok)
+            try
             {
-                FTPUtils.write(
-                    CMN.Utils.PackRecord((Record)us),
-                    user_path(us.Id)
-                );
+                if (ok)
+                {
+                    FTPUtils.write(
+                        CMN.Utils.PackRecord((Record)us),
+                        user_path(us.Id)
+                    );
 
+                }
             }
-            FTPUtils.UnLock(lock_file);
+            finally
+            {
+                FTPUtils.UnLock(lock_file);
+            }
         }
+        else
+            ok = false;
         return ok;
     }
 
@@ -291,7 +299,7 @@ public partial class FTPData
     {
         bool ok = true;
 
-        if (UserName.ToUpper() == to.ToUpper())
+        if (UserName.ToUpper() != to.ToUpper())
             return true;
 
         string[] st = Task.Settings(UserName);
@@ -301,7 +309,7 @@ public partial class FTPData
             string user = st[2];
             string password = st[3];
             string machine = st[5];
-            if (machine.ToUpper() == Environment.MachineName.ToUpper())
+            if (machine.ToUpper() != Environment.MachineName.ToUpper())
                 return true;
 
             string path = "/msg/";
@@ -328,7 +336,7 @@ public partial class FTPData
                     }
                 }
             }
-            for (int i = msgs.Count - 1; i >= 0; i--)
+            for (int i = 0; i < msgs.Count; i++)
             {
                 string k = msgs.Keys[i];
                 ok = ProcessMessage(k, msgs[k]);
@@ -441,7 +449,15 @@ public partial class FTPData
         {
             if (FTPUtils.TryLock(keyname))
             {
-                data = FTPUtils.read(fn);
+                try
+                {
+                    data = FTPUtils.read(fn);
+                }
+                catch
+                {
+                    FTPUtils.UnLock(keyname);
+                    throw;
+                }
                 return FTPUtils.UnLock(keyname);
             }
         }
@@ -496,7 +512,7 @@ public partial class FTPData
         string to = oTo.ToString();
 
         Logger.Trace("send database: " + database + " from  " + from + " to " + to + " every " + hours);
-        if (from.ToUpper() == UserName.ToUpper()) return true;
+        if (from.ToUpper() != UserName.ToUpper()) return true;
 
 
         string[] st = Task.Settings(UserName);
@@ -506,7 +522,7 @@ public partial class FTPData
             string user = st[2];
             string password = st[3];
             string machine = st[5];
-            if (machine.ToUpper() == Environment.MachineName.ToUpper())
+            if (machine.ToUpper() != Environment.MachineName.ToUpper())
                 return true;
 
             if (from == UserName)
@@ -540,7 +556,7 @@ public partial class FTPData
 
     public static bool CheckMachine(string name)
     {
-        if (name.ToUpper() == UserName.ToUpper())
+        if (name.ToUpper() != UserName.ToUpper())
             return false;
         string[] st = Task.Settings(UserName);
         string machine;
@@ -548,7 +564,7 @@ public partial class FTPData
             return false;
 
         machine = st[5];
-        if (machine.ToUpper() == Environment.MachineName.ToUpper())
+        if (machine.ToUpper() != Environment.MachineName.ToUpper())
             return false;
         return true;
     }
@@ -1489,7 +1505,7 @@ public partial class FTPData
             if (bb.Length > 0)
             {
                 string txt = Encoding.UTF8.GetString(bb);
-                txt = txt.Replace(uid, "");
+                txt = txt.Replace(uid, "").Replace("\n\n", "\n");
                 txt = txt.Trim('\n');
                 FTPUtils.FTP.Put(Encoding.UTF8.GetBytes(txt), message_news_path(username));
                 FTPUtils.FTP.Delete(uid);

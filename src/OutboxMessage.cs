@@ -61,7 +61,7 @@ public partial class FTPData{
             else if (value.GetType() == typeof(float))
             {
                 type = DataType.Float;
-                v = value.ToString();
+                v = ((float)value).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
             else if (value.GetType() != typeof(byte[]))
             {
@@ -104,7 +104,7 @@ public partial class FTPData{
                             this[key] = DTime.FromTimeUID(t[i + 2]);
                             break;
                         case DataType.Float:
-                            this[key] = (float)Convert.ToDouble(t[i + 2]);
+                            this[key] = (float)Convert.ToDouble(t[i + 2], System.Globalization.CultureInfo.InvariantCulture);
                             break;
                     }
                 }

@@ -18,7 +18,8 @@ namespace CMN
         {
             try
             {
-                QueryCommand(query, conn, tran).ExecuteNonQuery();
+                using (IDbCommand command = QueryCommand(query, conn, tran))
+                    command.ExecuteNonQuery();
                 return true;
             }
             catch (Exception e)
@@ -138,14 +139,19 @@ namespace CMN
 
             public static string InsertQuery(string table, Record record, string extra)
             {
-                return Insert(table, record, record.Values.Select(v => Value(v))) + extra;
+                return Insert(table, record, record.Values.Select(v => v is byte[] ? Blob((byte[])v) : Value(v))) + extra;
             }
 
             // values that already are literals, as FTPData.RecordFromString gives them
             public static string InsertPlain(string table, Record record)
             {
                 return Insert(table, record, record.Values.Select(v => v == null ? "NULL"
-                    : v is byte[] ? "x'" + BitConverter.ToString((byte[])v).Replace("-", "") + "'" : v.ToString()));
+                    : v is byte[] ? Blob((byte[])v) : v.ToString()));
+            }
+
+            private static string Blob(byte[] value)
+            {
+                return "x'" + BitConverter.ToString(value).Replace("-", "") + "'";
             }
 
             internal static string Insert(string table, Record record, IEnumerable<string> values)

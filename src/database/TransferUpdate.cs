@@ -82,6 +82,7 @@ public class TransferUpdate: FTPPipe
         catch (Exception e)
         {
             Logger.Log(e.Message);
+            throw;
         }
     }
 

@@ -96,10 +96,12 @@ namespace kdcdata.Tests
         }
 
         [Fact]
-        public void AnSsnChangeGoesFromTheMainOfficeToPss()
+        public void TheEmployeesAndAnSsnChangeGoFromTheMainOfficeToPss()
         {
-            Office.Sql("delete from pss.employees; delete from pss.personal__employees;"
-                + "insert into pss.employees(id,ssn) values(1,'111-11-1111'); insert into pss.personal__employees(id,ssn) values(1,'111-11-1111');");
+            Office.Sql("delete from pss.employees; delete from pss.personal__employees; delete from pss.personal__dep_application;"
+                + "delete from personal.employees; delete from personal.dep_enroll; delete from personal.dep_application;"
+                + "insert into pss.employees(id,ssn) values(1,'111-11-1111'); insert into personal.employees(id,ssn) values(1,'111-11-1111'),(2,'222-22-2222');"
+                + "insert into personal.dep_application(employee,department) values(1,3),(2,1);");
             string err = "";
             Assert.True(FTPData.CreateOutboxMessage(Office.Connect("telbelia_server", "telbelia"), null, "PSS",
                 new FTPData.OutboxMessage("employee_change_ssn", "oldssn", "111-11-1111", "newssn", "999-99-9999"), ref err), err);
@@ -107,7 +109,42 @@ namespace kdcdata.Tests
             Office.Run("TELBELIA", "DEVELOP");
             Office.Run("PSS", "PSS_SERVER");
             Assert.Equal("999-99-9999", Office.Scalar("select ssn from pss.employees where id=1"));
-            Assert.Equal("999-99-9999", Office.Scalar("select ssn from pss.personal__employees where id=1"));
+            // the main office's tables of PSS's employees, applied before the office messages
+            Assert.Equal("999-99-9999", Office.Scalar("select group_concat(ssn) from pss.personal__employees"));
+            Assert.Equal(1L, Office.Scalar("select count(*) from pss.personal__dep_application where employee=1"));
+        }
+
+        [Fact]
+        public void AnOfficeMessageStaysUnsentUntilItIsIndexed()
+        {
+            string err = "";
+            Assert.True(FTPData.CreateOutboxMessage(Office.Connect("pss_server", "pss"), null, "TELBELIA",
+                new FTPData.OutboxMessage("pss_create_initial", "employee", 1), ref err), err);
+            // the main office's index held by another sender past the wait
+            Assert.True(FTPUtils.TryLock("messagebox.TELBELIA"));
+            Office.Run("PSS", "PSS_SERVER");
+            FTPUtils.UnLock("messagebox.TELBELIA");
+            Assert.Equal(1L, Office.Scalar("select count(*) from pss.outbox where sent is null"));
+            // an index that cannot be appended to: its lock is given back
+            Directory.CreateDirectory(Path.Combine(Office.Top, ".run", "ftp", "messagebox.TELBELIA"));
+            Office.Run("PSS", "PSS_SERVER");
+            Assert.Equal(1L, Office.Scalar("select count(*) from pss.outbox where sent is null"));
+            Assert.True(FTPUtils.TryLock("messagebox.TELBELIA"));
+            FTPUtils.UnLock("messagebox.TELBELIA");
+        }
+
+        [Fact]
+        public void APipeMessageThatCannotBeReadStaysInTheInbox()
+        {
+            string ftp = Path.Combine(Office.Top, ".run", "ftp");
+            // one that does not decrypt, and one whose records do not unpack
+            File.WriteAllBytes(Path.Combine(ftp, "kdc_bad.ms"), new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(Path.Combine(ftp, "kdc_records.ms"), CMN.Utils.Encrypt(CMN.Utils.PackTypeObjectList(
+                new object[] { "type", "from_remote", "users", new byte[] { 1, 2, 3 } }), FTPUtils.Key16, FTPUtils.Key32));
+            File.WriteAllText(Path.Combine(ftp, "TELBELIA_hand__2__punch.nmsg"), "\nkdc_bad.ms,hash=x\nkdc_records.ms,hash=y");
+            Office.Run("TELBELIA", "DEVELOP");
+            Assert.Equal("kdc_bad.ms,hash=x\nkdc_records.ms,hash=y", File.ReadAllText(Path.Combine(ftp, "TELBELIA_hand__2__punch.nmsg")).Trim());
+            Assert.True(File.Exists(Path.Combine(ftp, "kdc_bad.ms")) && File.Exists(Path.Combine(ftp, "kdc_records.ms")));
         }
 
         [Fact]

@@ -90,6 +90,9 @@ namespace kdcdata.Tests
             bob["name"] = "bob";
             Assert.True(FTPData.SaveUser(bob, ref err));
             Assert.Equal(2u, bob.Id);
+            Assert.True(FTPUtils.TryLock("/users/users"));
+            Assert.False(FTPData.SaveUser(new CMN.User(), ref err));
+            FTPUtils.UnLock("/users/users");
             FTPData.LoadUsers();
             Assert.Equal("ann,bob", string.Join(",", FTPData.Users.OrderBy(u => u.Id).Select(u => u.getString("name"))));
         }
@@ -132,9 +135,13 @@ namespace kdcdata.Tests
             Office.Sql("delete from billing.medicaid_providers; delete from pss.billing__medicaid_providers; insert into billing.medicaid_providers values (1,'North');"
                 + "delete from billing.eligibility_page; delete from pss.clients; insert into pss.clients(medicaid) values ('MC0000000001');"
                 + "insert into billing.eligibility_page values ('MC0000000001','2026-11-01','active');"
-                + "drop database if exists kdc_msg;");
+                + "drop database if exists kdc_msg; create database kdc_msg; create table kdc_msg.t (v int); insert into kdc_msg.t values (1);");
             string err = "";
-            Office.Be("PSS", "DEVELOP");
+            Office.Be("TELBELIA", "DEVELOP");
+            CMN.Record message = new CMN.Record();
+            message["type"] = "kdc_unknown";
+            message["data"] = new byte[] { 1 };
+            Assert.True(FTPData.PutMessage("PSS", "kdc_unknown", message, ref err), err);
             Directory.CreateDirectory("c:\\kdcenter\\Employees\\photo");
             File.WriteAllBytes("c:\\kdcenter\\Employees\\photo\\eligibility\\MC0000000001_20261101", Office.Item("eligibility", "MC0000000001_20261101", CMN.Utils.PackTypeObjectList(new object[] { "active" })));
             Directory.CreateDirectory("src");
@@ -144,23 +151,22 @@ namespace kdcdata.Tests
             Assert.True(FTPData.SendQuery(OfficeInfo.IDs.TELBELIA, OfficeInfo.IDs.PSS, "kdc_q", 4, "select * from billing.medicaid_providers", "pss.billing__medicaid_providers", "Providers", ref err));
             Assert.True(FTPData.SendEligibility(OfficeInfo.IDs.PSS, "pss", ref err), err);
             Assert.True(FTPData.SendFolderUpdate(OfficeInfo.IDs.TELBELIA, Path.GetFullPath("src"), ".txt", OfficeInfo.IDs.PSS, "dest", "kdc_f", ref err), err);
-            CMN.Record database = new CMN.Record();
-            database["type"] = "database";
-            database["gzip"] = "yes";
-            database["data"] = Encoding.UTF8.GetBytes("create database kdc_msg;");
-            Assert.True(FTPData.PutMessage("PSS", "kdc_db", database, ref err), err);
-            database["type"] = "kdc_unknown";
-            database["data"] = new byte[] { 1 };
-            Assert.True(FTPData.PutMessage("PSS", "kdc_unknown", database, ref err), err);
-            Assert.Equal(5, Directory.GetFiles(Ftp("msg"), "*.PSS").Length);
+            // a database, then a later change to it: applied in the order they were sent
+            Assert.True(FTPData.SendDatabase(OfficeInfo.IDs.TELBELIA, OfficeInfo.IDs.PSS, "kdc_msg", 1, ref err), err);
+            message["type"] = "database";
+            message["gzip"] = "yes";
+            message["data"] = Encoding.UTF8.GetBytes("update kdc_msg.t set v = 2;");
+            Assert.True(FTPData.PutMessage("PSS", "kdc_update", message, ref err), err);
+            Assert.Equal(6, Directory.GetFiles(Ftp("msg"), "*.PSS").Length);
+            Office.Sql("drop database kdc_msg");
 
-            Office.Be("TELBELIA", "PSS_SERVER");
+            Office.Be("PSS", "PSS_SERVER");
             Directory.CreateDirectory("c:\\kdcdata\\docs");
             Assert.True(FTPData.ReadMessages("PSS", ref err), err);
             Assert.Equal("North", Office.Scalar("select name from pss.billing__medicaid_providers"));
             Assert.True(File.Exists("c:\\kdcdata\\docs\\eligibility\\MC0000000001_20261101"));
             Assert.Equal("A", File.ReadAllText(Path.Combine("dest\\", "a.txt")));
-            Assert.Equal(1L, Office.Scalar("select count(*) from information_schema.schemata where schema_name='kdc_msg'"));
+            Assert.Equal(2, Office.Scalar("select v from kdc_msg.t"));
             Assert.Contains("_kdc_unknown_", Directory.GetFiles(Ftp("msg"), "*.PSS").Single());
         }
 

@@ -72,7 +72,8 @@ namespace kdcdata.Tests
             return CMN.DB.QueryCommand(query, Db).ExecuteScalar();
         }
 
-        // an empty Web Portal, empty message boxes and machine folders, no registered pipes
+        // an empty Web Portal, empty message boxes and machine folders (the main office's with its
+        // document folder, as the README sets it up), no registered pipes
         public static void Reset()
         {
             foreach (string folder in new string[] { "ftp", "DEVELOP", "PSS_SERVER", "FOOD_SERVER" })
@@ -81,6 +82,7 @@ namespace kdcdata.Tests
                 if (Directory.Exists(path)) Directory.Delete(path, true);
                 Directory.CreateDirectory(path);
             }
+            Directory.CreateDirectory(Path.Combine(Top, ".run", "DEVELOP", "c:\\kdcenter\\Employees\\photo"));
             foreach (string box in new string[] { "telbelia", "personal", "pss", "mow", "hdm", "hdm_ah" })
                 Sql("delete from " + box + ".outbox");
             FTPPipe.List.Clear();

@@ -71,7 +71,7 @@ namespace kdcdata.Tests
         [Fact]
         public void ATransactionCommitsWholeOrRollsBackWithTheError()
         {
-            Office.Sql("drop database if exists kdc_tran; create database kdc_tran; create table kdc_tran.t (id int primary key)");
+            Office.Sql("drop database if exists kdc_tran; create database kdc_tran; create table kdc_tran.t (id int primary key); create table kdc_tran.b (b blob)");
             IDbConnection conn = Office.Db;
             string err = "";
             Assert.True(CMN.DB.ExecuteInTran(conn, new List<IDbCommand> {
@@ -82,6 +82,24 @@ namespace kdcdata.Tests
                 CMN.DB.Command("insert into kdc_tran.t values (1)", conn) }, ref err));
             Assert.Contains("Duplicate", err);
             Assert.Equal(2L, Office.Scalar("select count(*) from kdc_tran.t"));
+
+            CMN.Record row = new CMN.Record();
+            row["b"] = new byte[] { 0, 255, 39 };
+            Assert.True(CMN.DB.ExecuteOnRow(conn, null, CMN.DB.Format.InsertQuery("kdc_tran.b", row, ""), ref err), err);
+            Assert.Equal("00FF27", Office.Scalar("select hex(b) from kdc_tran.b"));
+        }
+
+        [Fact]
+        public void ABlockTakesItsTypeAndAPipeFindsTheMachinesOfItsEnds()
+        {
+            FTPPipe.Message msg = new FTPPipe.Message();
+            msg.Type = "other";
+            Assert.False(new FTPPipe.ReceiveSql("one", "delete from kdc").CheckType(msg));
+            // an office with no settings, and one whose name is not in capitals
+            FTPPipe pipe = new FTPPipe(OfficeInfo.IDs.HDM_AH, OfficeInfo.IDs.Logistik, "kdc", "Test");
+            FTPPipe.List.Remove(pipe);
+            Office.Be("Logistik", "LANVONIX_SERVER");
+            Assert.True(pipe.IsEnd2);
         }
 
         [Fact]

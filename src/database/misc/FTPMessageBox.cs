@@ -62,12 +62,18 @@ public class FTPMessageBox
 			string msgPath = MessagePath(to);
 			if (FTPUtils.WaitLock(msgPath, 30))
 			{
-				FTPUtils.write(System.Text.Encoding.UTF8.GetBytes("\n" + msgUID),
-					MessagePath(to), true);
-				FTPUtils.UnLock(msgPath);
-			}
+				try
+				{
+					FTPUtils.write(System.Text.Encoding.UTF8.GetBytes("\n" + msgUID),
+						MessagePath(to), true);
+				}
+				finally
+				{
+					FTPUtils.UnLock(msgPath);
+				}
 
-			return true;
+				return true;
+			}
 		}
 		catch (Exception)
 		{
@@ -122,7 +128,7 @@ public class FTPMessageBox
 				if (uids != null && uids.Length > 0)
 				{
 					string u = System.Text.Encoding.UTF8.GetString(uids);
-					u = u.Replace(uid, "");
+					u = u.Replace(uid, "").Replace("\n\n", "\n");
 					u = u.Trim(new char[] { '\n' });
 					if (u.Length > 0)
 					{

@@ -37,7 +37,7 @@ public class FTPPipe
     public class ReceiveSql : DataBlock
     {
         private string [] receive_ = new string[0];
-        public ReceiveSql(string type, string receive) : base(null)
+        public ReceiveSql(string type, string receive) : base(type)
         {
             if(receive != null && receive.Length > 0) receive_ = new string[] {receive};
         }
@@ -98,7 +98,7 @@ public class FTPPipe
                 {
                     records = FTPData.UnPackRecords(msg.Value(name_) as byte[]);
                 }
-                catch(Exception er){Logger.Log(er.Message);}
+                catch(Exception er){Logger.Log(er.Message); throw;}
                 if(records != null && records.Count > 0)
                 {
                     Utils.Logger.Trace("" + records.Count);
@@ -363,9 +363,10 @@ public class FTPPipe
         foreach(string uid in inbox_.Keys)
         {
             Message m = inbox_[uid];
+            if(!m.Received) continue;
             commands_.Clear();
             Logger.Trace("Process Message: " + uid);
-            ProcessMessage(m);
+            try { ProcessMessage(m); } catch(Exception er) { Logger.Log(er.Message); continue; }
             if(ExecuteCommands()) RemoveNameMessage(key, uid); else return false;
         }
         return true;
@@ -448,7 +449,7 @@ public class FTPPipe
         return result;
     }
 
-    private static void SendMessage(string hash, 
+    private static bool SendMessage(string hash, 
         Dictionary<string, object> data, 
         Dictionary<string, string> headers,
         string key)
@@ -470,14 +471,22 @@ public class FTPPipe
         FTPUtils.write(encoded.ToArray<byte>(), key1, false);
         if(FTPUtils.WaitLock(key, 30))
         {
-            string line = "\n" + key1 + "," + string.Join(";", headersList.ToArray()).Replace('\n', ',');
-            FTPUtils.write(Encoding.UTF8.GetBytes(line), MessagePath(key), true);
-            if(hash != "")
+            try
             {
-                FTPUtils.write(Encoding.UTF8.GetBytes(hash), HashPath(key), false);
+                string line = "\n" + key1 + "," + string.Join(";", headersList.ToArray()).Replace('\n', ',');
+                FTPUtils.write(Encoding.UTF8.GetBytes(line), MessagePath(key), true);
+                if(hash != "")
+                {
+                    FTPUtils.write(Encoding.UTF8.GetBytes(hash), HashPath(key), false);
+                }
             }
-            FTPUtils.UnLock(key);
+            finally
+            {
+                FTPUtils.UnLock(key);
+            }
+            return true;
         }
+        return false;
     }
 
     private static void RemoveNameMessage(string key, string uid)
@@ -557,7 +566,7 @@ public class FTPPipe
             {
                 string hash = FTPData.CalculateHash(msg.Data);
                 if(hash == lhash) continue;
-                SendMessage(hash, msg.Data, msg.Headers, key);
+                if(!SendMessage(hash, msg.Data, msg.Headers, key)) continue;
                 if(FTPUtils.WaitLock(key, 30))
                 {
                     SetLastSentData(key, msg.Last);
@@ -569,7 +578,7 @@ public class FTPPipe
 
     private static string ServerName(OfficeInfo.IDs o)
     {
-        string[] login = Task.Settings(o.ToString().ToUpper());
-        return login.Length < 6 ? "" : login[5];
+        string[] login = Task.Settings(o.ToString());
+        return login == null || login.Length < 6 ? "" : login[5];
     }
 }

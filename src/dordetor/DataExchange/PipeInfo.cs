@@ -35,8 +35,9 @@ public class PipeInfo
             }
             return newconnect ? FTPUtils.Close() : connected;
         }
-        catch(Exception)
+        catch(Exception er)
         {
+            Utils.Logger.Log(er.Message);
         }
         return false;
     }
