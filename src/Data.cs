@@ -25,8 +25,6 @@ public partial class FTPData
         string[] list = FTPUtils.Dir("/" + prefixe);
         List<string> result = new List<string>();
 
-        List<string> existing = new List<string>();
-
         foreach (string s in list)
         {
             if (s.EndsWith("." + ext))
@@ -72,8 +70,6 @@ public partial class FTPData
         }
         string[] list = FTPUtils.Dir("/" + prefixe);
         List<string> result = new List<string>();
-
-        List<string> existing = new List<string>();
 
         foreach (string s in list)
         {
@@ -225,7 +221,7 @@ public partial class FTPData
                 if (ok)
                 {
                     FTPUtils.write(
-                        CMN.Utils.PackRecord((Record)us),
+                        CMN.Utils.PackRecord(us),
                         user_path(us.Id)
                     );
 
@@ -258,7 +254,7 @@ public partial class FTPData
             if (s.EndsWith(".user"))
             {
                 CMN.User u = new CMN.User();
-                if (CMN.Utils.UnpackRecord((Record)u, FTPUtils.read(usersdir + "/" + s)))
+                if (CMN.Utils.UnpackRecord(u, FTPUtils.read(usersdir + "/" + s)))
                 {
                     users_.Add(u.Id, u);
                 }
@@ -305,9 +301,6 @@ public partial class FTPData
         string[] st = Task.Settings(UserName);
         if (st != null && st.Length >= 6)
         {
-            string server = st[0];
-            string user = st[2];
-            string password = st[3];
             string machine = st[5];
             if (machine.ToUpper() != Environment.MachineName.ToUpper())
                 return true;
@@ -355,7 +348,7 @@ public partial class FTPData
         {
             return FTPUtils.read(fn);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -473,7 +466,6 @@ public partial class FTPData
     {
         string fn = keyname + "." + extension;
         string tmp = keyname + ".tmp";
-        string time = keyname + ".time";
 
         try
         {
@@ -633,8 +625,6 @@ public partial class FTPData
                 continue;
             if (time != null && modified.Value <= time.Value)
                 continue;
-            DateTime dt = modified.Value.Date;
-            dt = dt.AddDays(1 - dt.Day);
             files.Add(uid);
             if(newtime==null || newtime.Value<modified.Value)
                 newtime = modified;
@@ -760,14 +750,13 @@ public partial class FTPData
         bool ok = true;
         try
         {
-            string source = sourceFolder;
             extensions = extensions.Trim();
             string[] exts = (extensions == null || extensions == "") ? null : extensions.Split(new string[] { ",", " " }, StringSplitOptions.RemoveEmptyEntries);
-            if (!System.IO.Directory.Exists(source))
+            if (!System.IO.Directory.Exists(sourceFolder))
                 return false;
             string timeKey = keyname + "/update.time";
             DTime lastUpdateTime = CMN.Utils.UnpackTypeObject(FTPUtils.read(timeKey)) as DTime;
-            Dictionary<string, System.IO.FileInfo> ff = FTPData.GetFilesNewerThan(lastUpdateTime, source, exts, paths);
+            Dictionary<string, System.IO.FileInfo> ff = FTPData.GetFilesNewerThan(lastUpdateTime, sourceFolder, exts, paths);
             if (ff.Count > 0)
             {
                 List<object> cc = new List<object>();
@@ -803,13 +792,9 @@ public partial class FTPData
     {
         if (!CheckMachine(from.ToString()))
             return true;
-        string[] exts = null;
-
-        string src = source;
-        string dst = dest;
         extensions = extensions.Trim();
-        exts = (extensions == null || extensions == "") ? null : extensions.Split(new string[] { ",", " " }, StringSplitOptions.RemoveEmptyEntries);
-        if (!System.IO.Directory.Exists(src))
+        string[] exts = (extensions == null || extensions == "") ? null : extensions.Split(new string[] { ",", " " }, StringSplitOptions.RemoveEmptyEntries);
+        if (!System.IO.Directory.Exists(source))
             return false;
 
         string keyname = "folder_transfer__" + key;
@@ -818,7 +803,7 @@ public partial class FTPData
 
         bool ok = true;
         
-            Dictionary<string, System.IO.FileInfo> ff = FTPData.GetFilesNewerThan(lastUpdateTime, src, exts);
+            Dictionary<string, System.IO.FileInfo> ff = FTPData.GetFilesNewerThan(lastUpdateTime, source, exts);
             if (ff.Count > 0)
             {
                 List<object> cc = new List<object> ();
@@ -835,7 +820,7 @@ public partial class FTPData
                 d["data"] = bb;
                 d["type"] = "folder_transfer";
                 d["gzip"] = "yes";
-                d["destination"] = dst;
+                d["destination"] = dest;
                 ok = FTPData.PutMessage(to.ToString(), keyname, d, ref err);
                 if (ok)
                 {
@@ -938,10 +923,10 @@ public partial class FTPData
                 d["data"] = bb;
                 d["type"] = "tables_transfer";
                 d["gzip"] = "yes";
-                bool ok = FTPData.PutMessage(to.ToString(), keyname, d, ref err);
+                bool ok = FTPData.PutMessage(to, keyname, d, ref err);
                 if (ok)
                 {
-                    ok = FTPData.PutFlag(keyname, from.ToString(), CMN.Utils.PackTypedObject(DTime.Now), ref err);
+                    ok = FTPData.PutFlag(keyname, from, CMN.Utils.PackTypedObject(DTime.Now), ref err);
                 }
                 return ok;
             }
@@ -961,13 +946,13 @@ public partial class FTPData
         System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(sourceFolder);
 
         System.IO.FileInfo[] ff = di.GetFiles("*.*", System.IO.SearchOption.AllDirectories);
-        List<string> exlcudes = new List<string>();
+        List<string> excludes = new List<string>();
         List<string> includes = new List<string>();
         if (extensions != null)
             foreach (string s in extensions)
             {
                 if (s.StartsWith("!"))
-                    exlcudes.Add(s.Substring(1));
+                    excludes.Add(s.Substring(1));
                 else
                     includes.Add(s);
             }
@@ -983,7 +968,7 @@ public partial class FTPData
 
             if (!isPath && includes.Count > 0 && !includes.Contains(f.Extension))
                 continue;
-            if (!isPath && exlcudes.Count > 0 && exlcudes.Contains(f.Extension))
+            if (!isPath && excludes.Count > 0 && excludes.Contains(f.Extension))
                 continue;
 
             if (time == null || time.Value < f.LastWriteTime || time.Value < tm)
@@ -1001,7 +986,7 @@ public partial class FTPData
         string to = OfficeInfo.IDs.PSS.ToString();
         string keyname = "pcs_employees_photo";
 
-        if (!CheckMachine(from.ToString()))
+        if (!CheckMachine(from))
             return true;
 
         keyname = "tables_transfer__" + keyname;
@@ -1060,10 +1045,10 @@ public partial class FTPData
                 Record d = new Record();
                 d["data"] = data;
                 d["type"] = "pcs_employees";
-                bool ok = FTPData.PutMessage(to.ToString(), keyname, d, ref err);
+                bool ok = FTPData.PutMessage(to, keyname, d, ref err);
                 if (ok)
                 {
-                    ok = FTPData.PutFlag(keyname, from.ToString(), CMN.Utils.PackTypedObject(newDate), ref err);
+                    ok = FTPData.PutFlag(keyname, from, CMN.Utils.PackTypedObject(newDate), ref err);
                 }
                 return ok;
             }
@@ -1637,7 +1622,6 @@ public partial class FTPData
                 string[] names = new string[n];
                 for (int i = 0; i < n; i++)
                     names[i] = oo[i + 1] as string;
-                double t = (oo.Length - 1 - n) / n;
                 for (int i = n + 1; i < oo.Length; i += n)
                 {
                     Record r = new Record();
@@ -1695,7 +1679,6 @@ public partial class FTPData
         bool ok = true;
         string err="";
         foreach(string q in list1){
-                long id = 0;
             ok = CMN.DB.ExecuteOnRow(conn, trans, q, ref err);
             if (!ok)
                 break;

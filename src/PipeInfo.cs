@@ -24,7 +24,6 @@ public class PipeInfo
     {
         try
         {
-            string username = FTPData.UserName;
             if(FTPPipe.List.Count == 0) FTPPipe.Create();
             result.Clear();
             bool connected = newconnect ? FTPUtils.Open() : true;
