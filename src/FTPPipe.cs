@@ -367,7 +367,7 @@ public class FTPPipe
             commands_.Clear();
             Logger.Trace("Process Message: " + uid);
             try { ProcessMessage(m); } catch(Exception er) { Logger.Log(er.Message); continue; }
-            if(ExecuteCommands()) RemoveNameMessage(key, uid); else return false;
+            if(ExecuteCommands()) RemoveNewMessage(key, uid); else return false;
         }
         return true;
     }
@@ -455,9 +455,9 @@ public class FTPPipe
         string key)
     {
         headers["hash"] = hash;
-        string key1 = key + "_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_FFFFFFF") + ".ms";
+        string uid = key + "_" + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_FFFFFFF") + ".ms";
         List<string> headersList = new List<string>();
-        foreach(string hhh in headers.Keys) headersList.Add(string.Format("{0}={1}", hhh, headers[hhh]));
+        foreach(string name in headers.Keys) headersList.Add(string.Format("{0}={1}", name, headers[name]));
         bool compressEnable = headers.ContainsKey("gzip") && headers["gzip"] == "yes";
         List<object> objects = new List<object>();
         foreach(string name in data.Keys)
@@ -468,12 +468,12 @@ public class FTPPipe
         byte [] encoded = CMN.Utils.PackTypeObjectList(objects.ToArray());
         if(compressEnable) encoded = CMN.Utils.GZipCompress(encoded);
         encoded = CMN.Utils.Encrypt(encoded, FTPUtils.Key16, FTPUtils.Key32);
-        FTPUtils.write(encoded.ToArray<byte>(), key1, false);
+        FTPUtils.write(encoded, uid, false);
         if(FTPUtils.WaitLock(key, 30))
         {
             try
             {
-                string line = "\n" + key1 + "," + string.Join(";", headersList.ToArray()).Replace('\n', ',');
+                string line = "\n" + uid + "," + string.Join(";", headersList.ToArray()).Replace('\n', ',');
                 FTPUtils.write(Encoding.UTF8.GetBytes(line), MessagePath(key), true);
                 if(hash != "")
                 {
@@ -489,7 +489,7 @@ public class FTPPipe
         return false;
     }
 
-    private static void RemoveNameMessage(string key, string uid)
+    private static void RemoveNewMessage(string key, string uid)
     {
         if(FTPUtils.WaitLock(key, 1))
         {
@@ -528,10 +528,8 @@ public class FTPPipe
         try
         {
             byte[] bytes = FTPUtils.read(uid);
-            int start = 0;
             bool compressEnable = headers.ContainsKey("gzip") && headers["gzip"] == "yes";
-            byte[] datain = new List<byte>(bytes).GetRange(start, bytes.Length - start).ToArray();
-            datain = CMN.Utils.Decrypt(datain, FTPUtils.Key16, FTPUtils.Key32);
+            byte[] datain = CMN.Utils.Decrypt(bytes, FTPUtils.Key16, FTPUtils.Key32);
             if(compressEnable) datain = CMN.Utils.GZipDecompress(datain);
             object [] objs = CMN.Utils.UnpackTypeObjectList(datain);
             for(int n = 0; n < objs.Length; n += 2)

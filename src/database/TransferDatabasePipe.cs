@@ -40,10 +40,10 @@ public class TransferDatabasePipe: FTPPipe
         if (msg.Type != msgType)
             return;
 
-        byte[] di_data = msg.Value("dbdata") as byte[];
-        if(di_data != null && di_data.Length > 0)
+        byte[] bytes = msg.Value("dbdata") as byte[];
+        if(bytes != null && bytes.Length > 0)
         {
-            string data = System.Text.Encoding.UTF8.GetString(di_data);
+            string data = System.Text.Encoding.UTF8.GetString(bytes);
             FTPUtils.MySqlExec(server_, user_, password_, data);
         }
     }
