@@ -11,11 +11,11 @@ using static FTPData;
 //
 
 ///HOW to use it?
-///1.call ProcessMessage() directly.
+///call ProcessMessage() directly.
 
 public class EmployeesRemote
 {
-    //1. process any message.
+    //process any message.
     public static bool ProcessMessage(OutboxMessage mes)
     {
        string key = mes.Key;
@@ -29,10 +29,9 @@ public class EmployeesRemote
 
 
 
-    //6 change employee ssn.
+    //change employee ssn.
     public static bool ChangeSSN(string oldSSN, string newSSN)
     {
-        //6.1 logic
         string sql1 = "update personal__employees set ssn = {0} where ssn = {1};";
         string sql2 = "update employees set ssn={0} where ssn = {1} ;";
 
